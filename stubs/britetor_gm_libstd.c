@@ -102,12 +102,11 @@ static int sm2(EVP_PKEY *key, int sign, const char *data, size_t len, unsigned c
 {
     EVP_MD_CTX *md = EVP_MD_CTX_new();
     EVP_PKEY_CTX *ctx;
-    int ok = sign ? EVP_DigestSignInit_ex(md, &ctx, "SM3", NULL, NULL, key, NULL) == 1
-                        && EVP_PKEY_CTX_set1_id(ctx, user_id, strlen(user_id)) == 1
-                        && EVP_DigestSign(md, sig, siglen, (const unsigned char *)data, len) == 1
-                  : EVP_DigestVerifyInit_ex(md, &ctx, "SM3", NULL, NULL, key, NULL) == 1
-                        && EVP_PKEY_CTX_set1_id(ctx, user_id, strlen(user_id)) == 1
-                        && EVP_DigestVerify(md, sig, *siglen, (const unsigned char *)data, len) == 1;
+    int ok = (sign ? EVP_DigestSignInit_ex(md, &ctx, "SM3", NULL, NULL, key, NULL)
+                   : EVP_DigestVerifyInit_ex(md, &ctx, "SM3", NULL, NULL, key, NULL)) == 1
+             && EVP_PKEY_CTX_set1_id(ctx, user_id, strlen(user_id)) == 1
+             && (sign ? EVP_DigestSign(md, sig, siglen, (const unsigned char *)data, len)
+                      : EVP_DigestVerify(md, sig, *siglen, (const unsigned char *)data, len)) == 1;
     EVP_MD_CTX_free(md);
     return ok;
 }
@@ -162,9 +161,10 @@ static int enum_device(json_object *req, json_object *rep)
 static int get_device_instance(json_object *req, json_object *rep)
 {
     json_object *devices = json_object_object_get(token, "devices");
+    if (strcmp(str(token, "applicationName"), str(req, "applicationName")))
+        return SOR_APPNOTFOUNDErr;
     for (size_t i = 0; i < json_object_array_length(devices); i++)
-        if (!strcmp(json_object_get_string(json_object_array_get_idx(devices, i)), str(req, "deviceName"))
-            && !strcmp(str(token, "applicationName"), str(req, "applicationName")))
+        if (!strcmp(json_object_get_string(json_object_array_get_idx(devices, i)), str(req, "deviceName")))
             return opened = 1, SOR_OK;
     return SOR_APPNOTFOUNDErr;
 }
