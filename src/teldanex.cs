@@ -56,6 +56,8 @@ namespace teldanex
             // The helper writes its JSON reply into this caller-owned 10 KB buffer; a reply longer
             // than that has no other place to go, so the buffer size caps every response.
             outjson = new byte[1024 * 10];
+            // The helper reads the request as a C string, so a trailing zero byte ends it.
+            Array.Resize(ref szInJson, szInJson.Length + 1);
             ret = module_main(szInJson, outjson);
             // A nonzero return or a short reply is reported as an empty string rather than an
             // error. The length test decodes the whole buffer including trailing zero bytes, which

@@ -302,19 +302,13 @@ static const struct {
     {"SOF_GetLastError", get_last_error},
 };
 
-/* in: one JSON object, not NUL-terminated, so it is read a byte at a time up to its closing brace.
+/* in: one JSON object as a NUL-terminated string.
  * out: the caller's 10 KB buffer, which gets the JSON reply. Returns 0 when a reply was written. */
 int module_main(char *in, char *out)
 {
-    json_tokener *tok = json_tokener_new();
-    json_object *req = NULL, *rep = json_object_new_object();
-    size_t i = 0;
+    json_object *req = json_tokener_parse(in), *rep = json_object_new_object();
     const char *function;
     int rtn;
-    do
-        req = json_tokener_parse_ex(tok, in + i++, 1);
-    while (!req && json_tokener_get_error(tok) == json_tokener_continue);
-    json_tokener_free(tok);
     function = str(req, "function");
     rtn = req ? SOR_NotSupportYetErr : SOR_IndataErr;
     for (size_t k = 0; k < sizeof calls / sizeof *calls; k++)
