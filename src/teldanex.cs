@@ -162,7 +162,7 @@ namespace teldanex
             foreach (string str in aStr)
             {
                 // 将字符串写入List<string>集合
-                strArray.Add(str.ToString());
+                strArray.Add(str);
             }
             return strArray;
         }
@@ -208,7 +208,7 @@ namespace teldanex
             foreach (string str in aStr)
             {
                 // 将字符串写入List<string>集合
-                strArray.Add(str.ToString());
+                strArray.Add(str);
             }
             return strArray;
         }
