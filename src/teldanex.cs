@@ -59,10 +59,9 @@ namespace teldanex
             // The helper reads the request as a C string, so a trailing zero byte ends it.
             Array.Resize(ref szInJson, szInJson.Length + 1);
             ret = module_main(szInJson, outjson);
-            // A nonzero return or a short reply is reported as an empty string rather than an
-            // error. The length test decodes the whole buffer including trailing zero bytes, which
-            // count as characters, so on a 10 KB buffer it holds only when the decoded text is 3
-            // characters or fewer.
+            // A nonzero return is reported as an empty string rather than an error. The length
+            // test decodes the whole buffer including trailing zero bytes, which count as
+            // characters, so on a 10 KB buffer it never holds.
             if (ret != 0 || System.Text.Encoding.UTF8.GetString(outjson).Length <= 3)
             {
                 return "";
@@ -93,8 +92,8 @@ namespace teldanex
                 }
                 else { continue; }
             }
-            // An empty or unparsable-free reply with no such tag yields 0, which callers cannot
-            // tell apart from a returned 0. An empty string from the router lands here too.
+            // A reply with no such tag yields 0, which callers cannot tell apart from a returned 0.
+            // An empty string from the router lands here too.
             return 0;
         }
 
@@ -240,8 +239,8 @@ namespace teldanex
         //设备登录
         public int SOF_Login(string PassWd)
         {
-            // The PIN is sent as plain JSON text through the helper; it is not kept in a field
-            // after the call, but jsonText still holds it until the next request overwrites it.
+            // The PIN is sent as plain JSON text through the helper, and jsonText holds it until
+            // the next request overwrites it.
             StringWriter ss = new StringWriter();
             JsonWriter writer = new JsonTextWriter(ss);
             writer.WriteStartObject();
